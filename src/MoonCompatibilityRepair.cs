@@ -82,7 +82,7 @@ public static class Repair
                 try
                 {
                     using (RegistryKey b = RegistryKey.OpenBaseKey(hive, view))
-                    using (RegistryKey k = b.OpenSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers", false))
+                    using (RegistryKey k = b.OpenSubKey(Key, false))
                     {
                         if (k == null) continue;
                         foreach (string p in paths)
@@ -133,7 +133,7 @@ public static class Repair
             try
             {
                 using (RegistryKey b = OpenBase(r))
-                using (RegistryKey k = b.OpenSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers", true))
+                using (RegistryKey k = b.OpenSubKey(Key, true))
                 {
                     if (k == null) throw new IOException("설정 경로가 없어 복구하지 못했습니다.");
                     string now = ReadValue(k, r.Path);
@@ -161,7 +161,7 @@ public static class Repair
             // run again after a partial run.
             foreach (LayerRow r in rows.Where(x => x.Before != x.After))
                 using (RegistryKey b = OpenBase(r))
-                using (RegistryKey k = b.OpenSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers", true))
+                using (RegistryKey k = b.OpenSubKey(Key, true))
                 {
                     if (k == null) throw new IOException("설정 경로가 바뀌어 중단했습니다.");
                     string now = ReadValue(k, r.Path);
@@ -276,7 +276,7 @@ public static class Repair
             Directory.CreateDirectory(backupDir);
             // before.json is written before any check or prompt, so a record exists even when the
             // run stops. CreateNew never overwrites an earlier file.
-            Save(Path.Combine(backupDir, "before.json"), new { tool = "MoonCompatibilityRepair-r2", created = DateTimeOffset.Now, root, checkedPaths = paths, rows, queryErrors = QueryErrors, environment = EnvironmentReport(), tail = Tail(root), key = @"Software\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers", gameStarted = false });
+            Save(Path.Combine(backupDir, "before.json"), new { tool = "MoonCompatibilityRepair-r2", created = DateTimeOffset.Now, root, checkedPaths = paths, rows, queryErrors = QueryErrors, environment = EnvironmentReport(), tail = Tail(root), key = Key, gameStarted = false });
             // Changes are made only when every hive and view was read without error.
             if (QueryErrors.Count > 0) throw new IOException("일부 호환성 설정을 읽지 못해 변경하지 않았습니다.\n" + string.Join("\n", QueryErrors) + "\n\n기록: " + backupDir);
             if (matches.Count == 0)
